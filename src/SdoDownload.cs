@@ -34,6 +34,7 @@ namespace Obtanix.CanOpen
         Multiplexor _multiplexor;
         Status _status;
         bool _toggleBitSet;
+        long _segmentStart;
         readonly DataStream _value;
 
         public SdoDownload(uint multiplexor, MessageExchangedFinishedDelegate finished, DataStream value)
@@ -157,6 +158,8 @@ namespace Obtanix.CanOpen
             if (_toggleBitSet)
                 control |= ToggleBitMask;
 
+            // A resent segment carries the same bytes as before.
+            _value.Position = _segmentStart;
             uint remainingBytes = (uint) (_value.Length - _value.Position);
             uint segmentBytes = 7;
             if (remainingBytes <= 7)
@@ -190,6 +193,7 @@ namespace Obtanix.CanOpen
             else
             {
                 _toggleBitSet = false;
+                _segmentStart = 0;
                 _status = Status.PendingSegment;
             }
         }
@@ -211,6 +215,7 @@ namespace Obtanix.CanOpen
             else
             {
                 _toggleBitSet = !_toggleBitSet;
+                _segmentStart = _value.Position;
                 _status = Status.PendingSegment;
             }
         }

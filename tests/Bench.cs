@@ -23,11 +23,17 @@ namespace Obtanix.CanOpen.Tests
         public readonly ApplicationProtocolFactory Factory;
         public readonly List<ISession> Sessions = new List<ISession>();
         public readonly List<string> Events = new List<string>();
+        private readonly List<ReceivedFrameInfo> _frames = new List<ReceivedFrameInfo>();
 
         public Bench(bool interfaceDescriptionRequired = false, uint vendorId = 0x170)
         {
             HostChannel = Bus.CreateChannel();
             Other = Bus.CreateChannel();
+            Other.MessageReceived += (channel, frame) =>
+            {
+                lock (_frames)
+                    _frames.Add(frame);
+            };
             Node = new SimulatedNode(Bus.CreateChannel(), 5);
             Node.Entries[0x101801] = BitConverter.GetBytes(vendorId);
             Node.Entries[0x101804] = BitConverter.GetBytes(12345u);
@@ -84,6 +90,26 @@ namespace Obtanix.CanOpen.Tests
         public void Send(uint identifier, params byte[] data)
         {
             Other.Send(new CanIdentifier(CanIdentifier.SizeEnum.Standard, identifier), data);
+        }
+
+        /// <summary>
+        /// The places in the bus log of the frames with this identifier whose command bits (the top
+        /// three of the first byte) and multiplexor are those given.
+        /// </summary>
+        public List<int> Frames(uint identifier, byte command, uint multiplexor)
+        {
+            var places = new List<int>();
+            lock (_frames)
+            {
+                for (int i = 0; i < _frames.Count; i++)
+                {
+                    byte[] data = _frames[i].Data;
+                    if (_frames[i].Identifier.Value == identifier && data.Length == 8 && (data[0] & 0xE0) == command &&
+                        (data[1] << 8 | data[2] << 16 | data[3]) == multiplexor)
+                        places.Add(i);
+                }
+            }
+            return places;
         }
 
         /// <summary>

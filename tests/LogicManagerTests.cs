@@ -1,0 +1,88 @@
+using System;
+using Obtanix.DataAccess;
+using Obtanix.Sid;
+using Obtanix.Sid.Descriptors;
+using Xunit;
+
+namespace Obtanix.CanOpen.Tests
+{
+    public class LogicManagerTests
+    {
+        private static readonly LogicManagerDescriptor Descriptor = new LogicManagerDescriptor
+        {
+            Name = new ParameterName { DisplayName = "Start logic" },
+            ReadSecurityLevel = 0,
+            WriteSecurityLevel = 2,
+            CommunicationProperties = new CommunicationProperties { CANopenMultiplexor = 0x210001 },
+            TermCount = 3
+        };
+
+        [Fact]
+        public void LogicManagerValueIsReadAndWritten()
+        {
+            using (var bench = new Bench())
+            {
+                bench.Node.Entries[0x210001] = new byte[] { 1, 0, 2, 0, 3, 0 };
+                ISession session = bench.Connect();
+                ILogicManagerParameter parameter = bench.Factory.ParameterBuilder.LogicManagerParameter(Descriptor, session, new ParameterDocument());
+
+                string read = ParameterTests.Await<string>(bench, done =>
+                {
+                    parameter.ValueUpdated += () => done(parameter.Value.ToString());
+                    parameter.UpdateValue();
+                });
+                Assert.Equal("1, 2, 3", read);
+                Assert.True(ParameterTests.Await<bool>(bench, done =>
+                    parameter.WriteValue(new LogicManagerValue(4, 5, 0x106), succeeded => done(succeeded), 250)));
+                Assert.Equal("4, 5, 262", parameter.Value.ToString());
+                Assert.Equal(new byte[] { 4, 0, 5, 0, 6, 1 }, bench.Node.Entries[0x210001]);
+            }
+        }
+
+        [Fact]
+        public void InvalidOrOverlappingWritesThrow()
+        {
+            using (var bench = new Bench())
+            {
+                bench.Node.Entries[0x210001] = new byte[6];
+                ISession session = bench.Connect();
+                ILogicManagerParameter parameter = bench.Factory.ParameterBuilder.LogicManagerParameter(Descriptor, session, new ParameterDocument());
+
+                Assert.Throws<ArgumentException>(() => parameter.WriteValue(new LogicManagerValue(1, 2), succeeded => { }, 250));
+                Assert.Throws<InvalidOperationException>(() => bench.Run(() =>
+                {
+                    parameter.WriteValue(new LogicManagerValue(1, 2, 3), succeeded => { }, 250);
+                    parameter.WriteValue(new LogicManagerValue(1, 2, 3), succeeded => { }, 250);
+                }));
+            }
+        }
+
+        [Fact]
+        public void SecurityRestrictsLevelsAboveZero()
+        {
+            using (var bench = new Bench(true))
+            {
+                bench.Node.SendHeartbeat(0x05);
+                Assert.True(bench.Has("SidRequested"));
+                ISession session = bench.Session;
+                var security = new SecurityDescriptor { ServlinkAuthenticationType = SecurityDescriptor.ServlinkAuthenticationTypes.SecurityLevel };
+                bench.Run(() => session.SidDocument = new SidDocument(session.ApplicationId, security));
+                ILogicManagerParameter parameter = bench.Factory.ParameterBuilder.LogicManagerParameter(Descriptor, session, new ParameterDocument());
+
+                Assert.False(parameter.IsReadRestricted || parameter.IsWriteRestricted);
+                session.Security = bench.Factory.CreateSecurity(session);
+                Assert.False(parameter.IsReadRestricted);
+                Assert.True(parameter.IsWriteRestricted);
+            }
+        }
+
+        [Fact]
+        public void NoSecurityForASessionWithoutSidDocument()
+        {
+            using (var bench = new Bench())
+            {
+                Assert.Null(bench.Factory.CreateSecurity(bench.Connect()));
+            }
+        }
+    }
+}
