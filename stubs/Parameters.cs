@@ -365,7 +365,7 @@ namespace Obtanix.DataAccess
     /// Holds one structured value; T is the protocol's operation. One read is in flight at a time,
     /// and a finish for another or an aborted operation is ignored.
     /// </summary>
-    public abstract class StructureParameterValueCache<T> where T : class
+    public abstract class StructureParameterValueCache<T> : IBasicParameterValueCache where T : class
     {
         private T _readOperation;
         private T _writeOperation;
@@ -444,32 +444,11 @@ namespace Obtanix.DataAccess
         }
     }
 
-    public class StructureParameter
+    public class StructureParameter : BasicParameter
     {
-        private readonly StructureParameterValueCache<IMessageExchange> _cache;
-
         public StructureParameter(StructureParameterValueCache<IMessageExchange> cache,
-            StructureParameterDescriptor descriptor, ParameterWriteScheduler writeScheduler)
+            StructureParameterDescriptor descriptor, ParameterWriteScheduler writeScheduler) : base(cache, null, null)
         {
-            _cache = cache;
-        }
-
-        public TextValue Value { get { return _cache.Value; } }
-
-        public event Action ValueUpdated
-        {
-            add { _cache.ValueUpdated += value; }
-            remove { _cache.ValueUpdated -= value; }
-        }
-
-        public void UpdateValue(int priority)
-        {
-            _cache.UpdateValue(priority);
-        }
-
-        public void WriteValue(TextValue value, WriteFinishedDelegate writeFinished, int priority)
-        {
-            _cache.WriteValue(value, writeFinished, priority);
         }
     }
 }

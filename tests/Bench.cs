@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Obtanix.Can;
 using Obtanix.DataAccess;
 using Obtanix.Utility;
@@ -65,6 +66,17 @@ namespace Obtanix.CanOpen.Tests
         public void Run(Action action)
         {
             Thread.Invoke(action, null);
+        }
+
+        /// <summary>
+        /// Starts an operation on the UI thread and waits for the result it hands to its callback.
+        /// </summary>
+        public T Await<T>(Action<Action<T>> start)
+        {
+            var result = new TaskCompletionSource<T>();
+            Run(() => start(value => result.TrySetResult(value)));
+            Assert.True(result.Task.Wait(5000));
+            return result.Task.Result;
         }
 
         public bool Until(Func<bool> condition, int milliseconds = 5000)

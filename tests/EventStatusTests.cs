@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Obtanix.CanOpen.Tests
 {
-    public class EventStatusTests
+    public class EventStatusTests : IDisposable
     {
         private const uint State = 0x300001;
         private const uint List = 0x300002;
@@ -41,79 +41,75 @@ namespace Obtanix.CanOpen.Tests
             InvokeValue = new TextValue("3")
         };
 
-        private static Bench Start(bool selection, out IEventStatusParameter parameter, out List<string> changes)
+        private readonly Bench _bench = new Bench();
+        private readonly List<string> _changes = new List<string>();
+        private IEventStatusParameter _parameter;
+
+        public void Dispose()
         {
-            var bench = new Bench();
-            bench.Node.Entries[State] = BitConverter.GetBytes(1);
-            bench.Node.Entries[List] = new byte[] { 1, 0, 7, 2, 0, 9, 3 };
-            bench.Node.Entries[Command] = new byte[1];
-            bench.Node.Entries[Selector] = new byte[4];
-            IEventStatusParameter created = bench.Factory.ParameterBuilder.EventStatusParameter(Descriptor(selection), bench.Connect());
-            var log = new List<string>();
-            bench.Run(() => created.StatusChanged += () => log.Add(string.Join(";", created.Values.Select(record => string.Join(",", record.Value.Select(value => value.Text))))));
-            parameter = created;
-            changes = log;
-            return bench;
+            _bench.Dispose();
+        }
+
+        /// <summary>
+        /// Logs each StatusChanged as the records' values: "1,7;2,9" is two records of two values.
+        /// </summary>
+        private void Start(bool selection)
+        {
+            _bench.Node.Entries[State] = BitConverter.GetBytes(1);
+            _bench.Node.Entries[List] = new byte[] { 1, 0, 7, 2, 0, 9, 3 };
+            _bench.Node.Entries[Command] = new byte[1];
+            _bench.Node.Entries[Selector] = new byte[4];
+            _parameter = _bench.Factory.ParameterBuilder.EventStatusParameter(Descriptor(selection), _bench.Connect());
+            _bench.Run(() => _parameter.StatusChanged += () => _changes.Add(string.Join(";",
+                _parameter.Values.Select(record => string.Join(",", record.Value.Select(value => value.Text))))));
         }
 
         [Fact]
         public void EventListIsReadWhenTheStateChanges()
         {
-            IEventStatusParameter parameter;
-            List<string> changes;
-            using (Bench bench = Start(false, out parameter, out changes))
-            {
-                bench.Run(parameter.UpdateValue);
-                Assert.True(bench.Until(() => changes.Count == 1));
-                Assert.Equal("1,7;2,9", changes[0]);
+            Start(false);
+            _bench.Run(_parameter.UpdateValue);
+            Assert.True(_bench.Until(() => _changes.Count == 1));
+            Assert.Equal("1,7;2,9", _changes[0]);
 
-                bench.Node.Entries[List] = new byte[] { 4, 0, 1 };
-                bench.Run(parameter.UpdateValue);
-                Assert.True(bench.Until(() => bench.Frames(0x585, 0x40, State).Count == 2));
-                bench.Flush();
-                bench.Flush();
-                Assert.Single(bench.Frames(0x605, 0x40, List));
+            _bench.Node.Entries[List] = new byte[] { 4, 0, 1 };
+            _bench.Run(_parameter.UpdateValue);
+            Assert.True(_bench.Until(() => _bench.Frames(0x585, 0x40, State).Count == 2));
+            _bench.Flush();
+            _bench.Flush();
+            Assert.Single(_bench.Frames(0x605, 0x40, List));
 
-                bench.Node.Entries[State] = BitConverter.GetBytes(2);
-                bench.Run(parameter.UpdateValue);
-                Assert.True(bench.Until(() => changes.Count == 2));
-                Assert.Equal("4,1", changes[1]);
-            }
+            _bench.Node.Entries[State] = BitConverter.GetBytes(2);
+            _bench.Run(_parameter.UpdateValue);
+            Assert.True(_bench.Until(() => _changes.Count == 2));
+            Assert.Equal("4,1", _changes[1]);
         }
 
         [Fact]
         public void CommandForAllEventsIsWrittenAndRefreshes()
         {
-            IEventStatusParameter parameter;
-            List<string> changes;
-            using (Bench bench = Start(false, out parameter, out changes))
-            {
-                bench.Run(() => parameter.SendCommand(AcknowledgeAll, 0));
-                Assert.True(bench.Until(() => changes.Count == 1));
+            Start(false);
+            _bench.Run(() => _parameter.SendCommand(AcknowledgeAll, 0));
+            Assert.True(_bench.Until(() => _changes.Count == 1));
 
-                Assert.Equal(new byte[] { 3 }, bench.Node.Entries[Command]);
-                Assert.Throws<InvalidOperationException>(() => bench.Run(() => parameter.SendCommand(new EventStatusDescriptor.CommandDescriptor
-                {
-                    DataTypeDescriptor = new IntegerDataTypeDescriptor(1, false),
-                    InvokeValue = new TextValue("4")
-                }, 2)));
-            }
+            Assert.Equal(new byte[] { 3 }, _bench.Node.Entries[Command]);
+            Assert.Throws<InvalidOperationException>(() => _bench.Run(() => _parameter.SendCommand(new EventStatusDescriptor.CommandDescriptor
+            {
+                DataTypeDescriptor = new IntegerDataTypeDescriptor(1, false),
+                InvokeValue = new TextValue("4")
+            }, 2)));
         }
 
         [Fact]
         public void SelectedCommandWritesTheSelectorFirst()
         {
-            IEventStatusParameter parameter;
-            List<string> changes;
-            using (Bench bench = Start(true, out parameter, out changes))
-            {
-                bench.Run(() => parameter.SendCommand(AcknowledgeAll, 2));
-                Assert.True(bench.Until(() => changes.Count == 1));
+            Start(true);
+            _bench.Run(() => _parameter.SendCommand(AcknowledgeAll, 2));
+            Assert.True(_bench.Until(() => _changes.Count == 1));
 
-                Assert.Equal(BitConverter.GetBytes(2), bench.Node.Entries[Selector]);
-                Assert.Equal(new byte[] { 3 }, bench.Node.Entries[Command]);
-                Assert.True(bench.Frames(0x605, 0x20, Selector)[0] < bench.Frames(0x605, 0x20, Command)[0]);
-            }
+            Assert.Equal(BitConverter.GetBytes(2), _bench.Node.Entries[Selector]);
+            Assert.Equal(new byte[] { 3 }, _bench.Node.Entries[Command]);
+            Assert.True(_bench.Frames(0x605, 0x20, Selector)[0] < _bench.Frames(0x605, 0x20, Command)[0]);
         }
     }
 }

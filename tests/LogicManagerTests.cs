@@ -26,13 +26,13 @@ namespace Obtanix.CanOpen.Tests
                 ISession session = bench.Connect();
                 ILogicManagerParameter parameter = bench.Factory.ParameterBuilder.LogicManagerParameter(Descriptor, session, new ParameterDocument());
 
-                string read = ParameterTests.Await<string>(bench, done =>
+                string read = bench.Await<string>(done =>
                 {
                     parameter.ValueUpdated += () => done(parameter.Value.ToString());
                     parameter.UpdateValue();
                 });
                 Assert.Equal("1, 2, 3", read);
-                Assert.True(ParameterTests.Await<bool>(bench, done =>
+                Assert.True(bench.Await<bool>(done =>
                     parameter.WriteValue(new LogicManagerValue(4, 5, 0x106), succeeded => done(succeeded), 250)));
                 Assert.Equal("4, 5, 262", parameter.Value.ToString());
                 Assert.Equal(new byte[] { 4, 0, 5, 0, 6, 1 }, bench.Node.Entries[0x210001]);
