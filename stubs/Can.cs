@@ -29,11 +29,6 @@ namespace Obtanix.Can
         {
             return (int) Value ^ ((int) _size << 30);
         }
-
-        public override string ToString()
-        {
-            return string.Format("{0:X3}h", Value);
-        }
     }
 
     public class ReceivedFrameInfo

@@ -77,22 +77,24 @@ namespace Obtanix.CanOpen.Tests
                 Descriptor(0x200001, new IntegerDataTypeDescriptor(2, false)), session, new ParameterDocument());
             int updates = 0;
 
-            TextValue value = _bench.Await<TextValue>(done =>
+            // The value comes from the resent read, so both requests are out when it arrives.
+            int requestsAtUpdate = _bench.Await<int>(done =>
             {
                 parameter.ValueUpdated += () =>
                 {
                     updates++;
-                    done(parameter.Value);
+                    done(_bench.Frames(0x605, 0x40, 0x200001).Count);
                 };
                 parameter.UpdateValue(250);
-                parameter.UpdateValue(250);
-                parameter.UpdateValue(300);
                 parameter.UpdateValue(100);
+                parameter.UpdateValue(100);
+                parameter.UpdateValue(300);
             });
             _bench.Flush();
 
-            Assert.Equal("1500", value.Text);
+            Assert.Equal("1500", parameter.Value.Text);
             Assert.Equal(1, updates);
+            Assert.Equal(2, requestsAtUpdate);
             Assert.Equal(2, _bench.Frames(0x605, 0x40, 0x200001).Count);
         }
 
