@@ -48,26 +48,30 @@ namespace Obtanix.Example
                     {
                         Console.WriteLine("Connected: " + connectedSession.DeviceNetworkId + ", application " + connectedSession.ApplicationId);
                         IBasicParameter parameter = factory.ParameterBuilder.Parameter(descriptor, connectedSession, new ParameterDocument());
-                        int step = 0;
-                        parameter.ValueUpdated += () =>
+                        Action<Action> read = then =>
                         {
-                            step++;
-                            if (step == 1)
+                            Action updated = null;
+                            updated = () =>
                             {
-                                Console.WriteLine("Read: " + parameter.Value);
-                                parameter.WriteValue(new TextValue("2750"), succeeded => Console.WriteLine("Written: 2750, succeeded " + succeeded), 250);
-                            }
-                            else if (step == 2)
-                            {
-                                parameter.UpdateValue(250);
-                            }
-                            else if (step == 3)
-                            {
-                                Console.WriteLine("Read back: " + parameter.Value);
-                                finished.Set();
-                            }
+                                parameter.ValueUpdated -= updated;
+                                then();
+                            };
+                            parameter.ValueUpdated += updated;
+                            parameter.UpdateValue(250);
                         };
-                        parameter.UpdateValue(250);
+                        read(() =>
+                        {
+                            Console.WriteLine("Read: " + parameter.Value);
+                            parameter.WriteValue(new TextValue("2750"), succeeded =>
+                            {
+                                Console.WriteLine("Written: 2750, succeeded " + succeeded);
+                                read(() =>
+                                {
+                                    Console.WriteLine("Read back: " + parameter.Value);
+                                    finished.Set();
+                                });
+                            }, 250);
+                        });
                     };
                 },
                 identifier => sessions.Exists(session => session.Identifier == identifier));

@@ -96,17 +96,8 @@ namespace Obtanix.Can
 
         private void UploadSegment(byte control)
         {
-            if (_uploadData == null)
-            {
-                Reply(0x80, _multiplexor, BitConverter.GetBytes(AbortInvalidCommand));
+            if (!SegmentAccepted(_uploadData != null, control))
                 return;
-            }
-            if ((control & 0x10) != _toggle)
-            {
-                _uploadData = null;
-                Reply(0x80, _multiplexor, BitConverter.GetBytes(AbortToggleBitNotAlternated));
-                return;
-            }
             int count = Math.Min(7, _uploadData.Length - _uploadOffset);
             byte[] reply = new byte[8];
             Array.Copy(_uploadData, _uploadOffset, reply, 1, count);
@@ -145,17 +136,8 @@ namespace Obtanix.Can
 
         private void DownloadSegment(byte control, byte[] request)
         {
-            if (_downloadData == null)
-            {
-                Reply(0x80, _multiplexor, BitConverter.GetBytes(AbortInvalidCommand));
+            if (!SegmentAccepted(_downloadData != null, control))
                 return;
-            }
-            if ((control & 0x10) != _toggle)
-            {
-                _downloadData = null;
-                Reply(0x80, _multiplexor, BitConverter.GetBytes(AbortToggleBitNotAlternated));
-                return;
-            }
             _downloadData.Write(request, 1, 7 - ((control >> 1) & 0x07));
             if ((control & 0x01) != 0)
             {
@@ -166,6 +148,20 @@ namespace Obtanix.Can
             reply[0] = (byte) (0x20 | _toggle);
             _toggle ^= 0x10;
             _channel.Send(ReplyIdentifier, reply);
+        }
+
+        /// <summary>
+        /// A segment request outside a transfer, or with the wrong toggle bit, is answered with an
+        /// abort and ends the transfer.
+        /// </summary>
+        private bool SegmentAccepted(bool transferring, byte control)
+        {
+            if (transferring && (control & 0x10) == _toggle)
+                return true;
+            _uploadData = null;
+            _downloadData = null;
+            Reply(0x80, _multiplexor, BitConverter.GetBytes(transferring ? AbortToggleBitNotAlternated : AbortInvalidCommand));
+            return false;
         }
 
         private static uint MultiplexorOf(byte[] request)
