@@ -64,8 +64,9 @@ namespace Obtanix.CanOpen
       /// <param name="dataStream">The received data.</param>
       private void ReadFinished(IMessageExchange readOperation, DataStream dataStream)
       {
-         // Replies that arrive after an abort, or after the read was cleared, are ignored.
-         if (ReferenceEquals(_readOperation, null) || _readOperation.Aborted)
+         // Replies that arrive after an abort, or after the read was cleared or replaced, are
+         // ignored.
+         if (!ReferenceEquals(readOperation, _readOperation) || _readOperation.Aborted)
          {
             return;
          }
@@ -102,7 +103,10 @@ namespace Obtanix.CanOpen
 
       private void WriteOperationFinished(IMessageExchange sender, DataStream writtenValue)
       {
-         // Cleared before the base callback runs, so that callback can start another write.
+         // A reply to a write that was aborted or replaced is ignored. The write is cleared before
+         // the base callback runs, so that callback can start another write.
+         if (!ReferenceEquals(sender, _writeOperation))
+            return;
          _writeOperation = null;
 
          WriteOperationFinished(sender.DidSucceed, writtenValue);

@@ -150,6 +150,9 @@ namespace Obtanix.CanOpen
 
       private void ReadOperationFinished(IMessageExchange readOperation, DataStream dataStream)
       {
+         // A reply to a read that was aborted or replaced is ignored.
+         if (!ReferenceEquals(readOperation, _readOperation))
+            return;
          try
          {
             // A failed reply or a parse exception sets the value to null, and ValueUpdated is
@@ -183,6 +186,9 @@ namespace Obtanix.CanOpen
 
       private void WriteOperationFinished(IMessageExchange sender, DataStream writtenValue)
       {
+         // A reply to a write that was aborted or replaced is ignored.
+         if (!ReferenceEquals(sender, _writeOperation))
+            return;
          _writeOperation = null;
 
          // The cached value is replaced from the written data only when the write succeeded and

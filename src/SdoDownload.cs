@@ -60,6 +60,10 @@ namespace Obtanix.CanOpen
 
         public void ReadReplyFrom(DataStream dataStream)
         {
+            // Late or repeated replies after completion, abort or failure are ignored.
+            if (IsFinished)
+                return;
+
             try
             {
                 uint control = dataStream.ReadUInt8();
@@ -178,6 +182,9 @@ namespace Obtanix.CanOpen
 
         void ReadInitialReply(DataStream dataStream)
         {
+            if (_status != Status.PendingInitial)
+                return;
+
             Multiplexor multiplexor = new Multiplexor(dataStream);
             if (!multiplexor.Equals(_multiplexor))
                 return;

@@ -236,12 +236,14 @@ namespace Obtanix.CanOpen
             get
             {
                 // Adds resends from earlier, disposed connections (summed in Disconnect) to the
-                // current one's: 3 earlier plus 2 now reports 5.
-                int communicationErrorTotal = _communicationErrorCount + _connection.Resends;
+                // current one's: 3 earlier plus 2 now reports 5. Without a connection the current
+                // count is 0.
+                int resends = _connection == null ? 0 : _connection.Resends;
+                int communicationErrorTotal = _communicationErrorCount + resends;
                 return (DeviceNetworkId + ":\n" +
                         "  Communication Errors Total: " + communicationErrorTotal + "\n" +
                         "  Errors for this connection:\n" +
-                        "    Retries " + _connection.Resends);
+                        "    Retries " + resends);
             }
         }
 
@@ -395,6 +397,8 @@ namespace Obtanix.CanOpen
 
                 if (_serialNumber != null && !serialNumber.Equals(_serialNumber))
                 {
+                    if (DeviceIdentityChanged != null)
+                        DeviceIdentityChanged(this);
                     Abort();
                     return;
                 }

@@ -125,6 +125,22 @@ namespace Obtanix.CanOpen.Tests
         }
 
         /// <summary>
+        /// Starts an exchange on the UI thread and, once node 5's reply is on its way to the host,
+        /// runs the replacement on another thread, so that its abort and send are posted after
+        /// the reply.
+        /// </summary>
+        public void ReplaceAfterReply(Action start, byte replyCommand, uint multiplexor, Action replace)
+        {
+            Run(() =>
+            {
+                int replies = Frames(0x585, replyCommand, multiplexor).Count;
+                start();
+                Assert.True(SpinWait.SpinUntil(() => Frames(0x585, replyCommand, multiplexor).Count > replies, 5000));
+                Task.Run(replace).Wait();
+            });
+        }
+
+        /// <summary>
         /// Returns once every frame sent before it has reached the host channel and what its
         /// handlers posted to the UI thread has run.
         /// </summary>

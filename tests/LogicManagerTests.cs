@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using Obtanix.DataAccess;
 using Obtanix.Sid;
 using Obtanix.Sid.Descriptors;
@@ -36,6 +38,37 @@ namespace Obtanix.CanOpen.Tests
                     parameter.WriteValue(new LogicManagerValue(4, 5, 0x106), succeeded => done(succeeded), 250)));
                 Assert.Equal("4, 5, 262", parameter.Value.ToString());
                 Assert.Equal(new byte[] { 4, 0, 5, 0, 6, 1 }, bench.Node.Entries[0x210001]);
+            }
+        }
+
+        [Fact]
+        public void RepliesToAReplacedReadOrWriteAreIgnored()
+        {
+            using (var bench = new Bench())
+            {
+                bench.Node.Entries[0x210001] = new byte[] { 1, 0, 2, 0 };
+                var cache = new LogicManagerParameterValueCache((Session) bench.Connect(), new LogicManagerDescriptor
+                    { Name = Descriptor.Name, CommunicationProperties = Descriptor.CommunicationProperties, TermCount = 2 });
+                var values = new List<string>();
+                cache.ValueUpdated += () => values.Add(cache.Value.ToString());
+
+                bench.ReplaceAfterReply(() => cache.UpdateValue(), 0x40, 0x210001, () =>
+                {
+                    bench.Node.Entries[0x210001] = new byte[] { 3, 0, 4, 0 };
+                    cache.UpdateValue(100);
+                });
+                Assert.True(bench.Until(() => values.Count > 0));
+                bench.Flush();
+                Assert.Equal(new[] { "3, 4" }, values);
+
+                var written = new TaskCompletionSource<string>();
+                bench.ReplaceAfterReply(() => cache.WriteValue(new LogicManagerValue(5, 6), succeeded => { }, 250), 0x60, 0x210001, () =>
+                {
+                    cache.AbortWriteRequest();
+                    cache.WriteValue(new LogicManagerValue(7, 8), succeeded => written.SetResult(cache.Value.ToString()), 250);
+                });
+                Assert.True(written.Task.Wait(5000));
+                Assert.Equal("7, 8", written.Task.Result);
             }
         }
 

@@ -92,6 +92,32 @@ namespace Obtanix.CanOpen.Tests
         }
 
         [Theory]
+        [InlineData(4, false)]
+        [InlineData(7, false)]
+        [InlineData(4, true)]
+        public void RepeatedOrLateReplyLeavesTheDownloadAsItIs(int length, bool abortedLocally)
+        {
+            var finished = new List<bool>();
+            var value = new MemoryDataStream(true);
+            for (int i = 0; i < length; i++)
+                value.WriteUInt8(1);
+            var download = new SdoDownload(0x200002, (exchange, dataStream) => finished.Add(exchange.DidSucceed), value);
+            Request(download);
+            if (abortedLocally)
+                download.Abort();
+            else
+                Reply(download, 0x60, 0x00, 0x20, 0x02, 0, 0, 0, 0);
+            Request(download);
+            if (abortedLocally)
+                Reply(download, 0x80, 0x00, 0x20, 0x02, 0x00, 0x00, 0x04, 0x05);
+            else
+                Reply(download, 0x60, 0x00, 0x20, 0x02, 0, 0, 0, 0);
+
+            Assert.Equal(length <= 4 && !abortedLocally ? new[] { true } : new bool[0], finished);
+            Assert.Equal(length <= 4, download.IsFinished);
+        }
+
+        [Theory]
         [InlineData(false)]
         [InlineData(true)]
         public void SegmentReplyWithTheWrongToggleBitIsIgnored(bool download)

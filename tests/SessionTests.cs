@@ -65,9 +65,9 @@ namespace Obtanix.CanOpen.Tests
         }
 
         [Theory]
-        [InlineData(0x101801u, "DeviceIdentityChanged")]
-        [InlineData(0x101804u, "Aborted")]
-        public void ChangedIdentityAbortsTheSession(uint entry, string firstEvent)
+        [InlineData(0x101801u)]
+        [InlineData(0x101804u)]
+        public void ChangedIdentityAbortsTheSession(uint entry)
         {
             using (var bench = new Bench())
             {
@@ -75,7 +75,7 @@ namespace Obtanix.CanOpen.Tests
                 bench.Node.Entries[entry] = BitConverter.GetBytes(99u);
 
                 Assert.True(bench.Has("Disposed"));
-                Assert.Equal(firstEvent, bench.Events[1]);
+                Assert.Equal("DeviceIdentityChanged", bench.Events[1]);
                 Assert.Equal("Disposed", bench.Events[bench.Events.Count - 1]);
                 Assert.Contains("Aborted", bench.Events);
             }
