@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using Obtanix.DataAccess;
 using Obtanix.Sid;
 using Obtanix.Sid.Descriptors;
@@ -61,14 +60,14 @@ namespace Obtanix.CanOpen.Tests
                 bench.Flush();
                 Assert.Equal(new[] { "3, 4" }, values);
 
-                var written = new TaskCompletionSource<string>();
+                string written = null;
                 bench.ReplaceAfterReply(() => cache.WriteValue(new LogicManagerValue(5, 6), succeeded => { }, 250), 0x60, 0x210001, () =>
                 {
                     cache.AbortWriteRequest();
-                    cache.WriteValue(new LogicManagerValue(7, 8), succeeded => written.SetResult(cache.Value.ToString()), 250);
+                    cache.WriteValue(new LogicManagerValue(7, 8), succeeded => written = cache.Value.ToString(), 250);
                 });
-                Assert.True(written.Task.Wait(5000));
-                Assert.Equal("7, 8", written.Task.Result);
+                Assert.True(bench.Until(() => written != null));
+                Assert.Equal("7, 8", written);
             }
         }
 
