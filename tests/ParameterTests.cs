@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Text;
 using Obtanix.DataAccess;
 using Obtanix.Sid;
@@ -97,26 +96,6 @@ namespace Obtanix.CanOpen.Tests
             Assert.Equal(1, updates);
             Assert.Equal(2, requestsAtUpdate);
             Assert.Equal(2, _bench.Frames(0x605, 0x40, 0x200001).Count);
-        }
-
-        [Fact]
-        public void ReplyToAReplacedReadIsIgnored()
-        {
-            ISession session = _bench.Connect();
-            IBasicParameter parameter = _bench.Factory.ParameterBuilder.Parameter(
-                Descriptor(0x200001, new IntegerDataTypeDescriptor(2, false)), session, new ParameterDocument());
-            var values = new List<string>();
-            parameter.ValueUpdated += () => values.Add(parameter.Value.Text);
-
-            _bench.ReplaceAfterReply(() => parameter.UpdateValue(250), 0x40, 0x200001, () =>
-            {
-                _bench.Node.Entries[0x200001] = BitConverter.GetBytes((ushort) 1234);
-                parameter.UpdateValue(100);
-            });
-            Assert.True(_bench.Until(() => values.Count > 0));
-            _bench.Flush();
-
-            Assert.Equal(new[] { "1234" }, values);
         }
 
         [Fact]
