@@ -121,8 +121,7 @@ namespace Obtanix.CanOpen
 
       public void UpdateValue()
       {
-         // 250 is the default priority; a smaller number is a higher priority.
-         UpdateValue(250);
+         UpdateValue(Connection.DefaultPriority);
       }
 
       /// <param name="priority">Priority for asynchronous updates, where a smaller number is a higher priority.

@@ -207,7 +207,7 @@ namespace Obtanix.CanOpen
 
         void ReadSegmentReply(uint control, DataStream dataStream)
         {
-            bool toggleBitSet = (control & 0x10) == 0x10;
+            bool toggleBitSet = (control & ToggleBitMask) == ToggleBitMask;
             // A reply whose toggle bit differs from the one last sent is ignored, and the retry
             // mechanism resends.
             if (_toggleBitSet != toggleBitSet)

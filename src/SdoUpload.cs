@@ -173,7 +173,7 @@ namespace Obtanix.CanOpen
         {
             if (_status != Status.PendingSegment)
                 return;
-            bool toggleBitSet = (control & 0x10) == 0x10;
+            bool toggleBitSet = (control & ToggleBitMask) == ToggleBitMask;
             if (_toggleBitSet != toggleBitSet)
                 return;
             if (_accummulatedData == null)
