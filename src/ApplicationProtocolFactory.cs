@@ -34,12 +34,12 @@ namespace Obtanix.CanOpen
       //***********  CONFIGURATION  ************
       
       public void BuildSessions(ICanChannel channel, IProtocolProperties protocolProperties,
-         bool interfaceDescriptoinRequired, Action<Exception> connectFailed, Action<ISession> sessionCreated, 
+         bool interfaceDescriptionRequired, Action<Exception> connectFailed, Action<ISession> sessionCreated, 
          ContainsSessionDelegate containsSession)
       {
          _canChannel = channel;
          _protocolProperties = (CanOpenProtocolProperties)protocolProperties;
-         _interfaceDescriptoinRequired = interfaceDescriptoinRequired;
+         _interfaceDescriptionRequired = interfaceDescriptionRequired;
          _connectFailed = connectFailed;
          _sessionCreated = sessionCreated;
          _containsSession = containsSession;
@@ -66,17 +66,14 @@ namespace Obtanix.CanOpen
          get { return _parameterBuilder; }
       }
 
-      /// <summary>
-      /// The parameter shadows the field of the same name, so this tests the argument only.
-      /// </summary>
-      public bool IsCompatible(IProtocolProperties _protocolProperties)
+      public bool IsCompatible(IProtocolProperties protocolProperties)
       {
-         return (_protocolProperties is CanOpenProtocolProperties);
+         return (protocolProperties is CanOpenProtocolProperties);
       }
 
       public ISecurity CreateSecurity(ISession session)
       {
-         // implementing this class for now, but DA shouldn't have resposibility. 
+         // implementing this class for now, but DA shouldn't have responsibility. 
          if (!(session.SidDocument.SupportsSecurity) ||
              session.SidDocument.SecurityDescriptor.ServlinkAuthenticationType != SecurityDescriptor.ServlinkAuthenticationTypes.SecurityLevel)
          {
@@ -136,7 +133,7 @@ namespace Obtanix.CanOpen
       }
 
       /// <summary>
-      /// Handles Received heartbeart messages
+      /// Handles received heartbeat messages
       /// </summary>
       private void ReceiveHeartbeat(ReceivedFrameInfo canFrameInfo)
       {
@@ -176,7 +173,7 @@ namespace Obtanix.CanOpen
                {
                   return;
                }
-               _sessionCreated(new Session(nodeId, _canChannel, _interfaceDescriptoinRequired, _synchronizingObject, _protocolProperties.Timeout));
+               _sessionCreated(new Session(nodeId, _canChannel, _interfaceDescriptionRequired, _synchronizingObject, _protocolProperties.Timeout));
             }), null);
       }
 
@@ -199,7 +196,7 @@ namespace Obtanix.CanOpen
       private readonly ParameterBuilder _parameterBuilder = new ParameterBuilder();
       private ICanChannel _canChannel;
       private readonly ISynchronizeInvoke _synchronizingObject;
-      private bool _interfaceDescriptoinRequired;
+      private bool _interfaceDescriptionRequired;
       private Action<Exception> _connectFailed;
       private Action<ISession> _sessionCreated;
       private ContainsSessionDelegate _containsSession;

@@ -59,7 +59,7 @@ namespace Obtanix.CanOpen
          get { return !ReferenceEquals(_readOperation, null); }
       }
 
-      /// <param name="readOperation">The same object passed to Connectoin.Send(),
+      /// <param name="readOperation">The same object passed to Connection.Send(),
       /// and subsequently with other callbacks (unless the config data parser modified this instance). </param>
       /// <param name="dataStream">The received data.</param>
       private void ReadFinished(IMessageExchange readOperation, DataStream dataStream)

@@ -62,7 +62,7 @@ namespace Obtanix.CanOpen
          _pendingExchange = exchange;
       }
 
-      public enum RetryStatus// values return := hex representation of bits set; least significat bit is set if message resent; second bit set if retry limit excceded. 
+      public enum RetryStatus// values return := hex representation of bits set; least significant bit is set if message resent; second bit set if retry limit exceeded. 
       {
          NoResendRequired = 0x0,
          Resent = 0x1,

@@ -30,7 +30,7 @@ namespace Obtanix.CanOpen
 
         Status _status;
         readonly Multiplexor _multiplexor;
-        Stream _accummulatedData;
+        Stream _accumulatedData;
         uint _expectedDataSize; 
 		bool _sized;
 
@@ -109,7 +109,7 @@ namespace Obtanix.CanOpen
 
         public void Abort()
         {
-            _accummulatedData = null;
+            _accumulatedData = null;
             _status = Status.Aborted;
         }
 
@@ -166,7 +166,7 @@ namespace Obtanix.CanOpen
             _expectedDataSize = dataStream.ReadUInt32();
             _toggleBitSet = false;
             _status = Status.PendingSegment;
-            _accummulatedData = null;
+            _accumulatedData = null;
         }
 
         void ReadSegmentReply(uint control, DataStream dataStream)
@@ -176,13 +176,13 @@ namespace Obtanix.CanOpen
             bool toggleBitSet = (control & ToggleBitMask) == ToggleBitMask;
             if (_toggleBitSet != toggleBitSet)
                 return;
-            if (_accummulatedData == null)
-                _accummulatedData = new MemoryStream();
+            if (_accumulatedData == null)
+                _accumulatedData = new MemoryStream();
 
             // Bits 1 to 3 give the unused bytes in this segment; a value of 3 means 7-3 = 4 data
             // bytes.
-            uint nBytes = (control & 14) >> 1;
-            uint segmentBytes = 7 - nBytes;
+            uint unusedDataBytes = (control & 14) >> 1;
+            uint segmentBytes = 7 - unusedDataBytes;
             // Without a size indication, each segment's own length becomes the expected size, so
             // the check below never fails and the remaining count drops to zero.
             if (!_sized)
@@ -193,7 +193,7 @@ namespace Obtanix.CanOpen
                 IndicateFailure();
                 return;
             }
-            dataStream.MoveBytesTo(_accummulatedData, (int)segmentBytes);
+            dataStream.MoveBytesTo(_accumulatedData, (int)segmentBytes);
             // This cannot wrap around, because any segment longer than the remaining expected size
             // has already failed.
             _expectedDataSize -= segmentBytes;
@@ -210,9 +210,9 @@ namespace Obtanix.CanOpen
                 }
                 _status = Status.Succeeded;
                 // The buffer is rewound so the receiver reads the data from the start.
-                _accummulatedData.Position = 0;
-                _finished(this, new DataStream(_accummulatedData, true, false));
-                _accummulatedData = null;
+                _accumulatedData.Position = 0;
+                _finished(this, new DataStream(_accumulatedData, true, false));
+                _accumulatedData = null;
             }
             else
                 _toggleBitSet = !_toggleBitSet;
@@ -250,7 +250,7 @@ namespace Obtanix.CanOpen
         void ReStart()
         {
             _status = Status.PendingInitial;
-            _accummulatedData = null;
+            _accumulatedData = null;
             _toggleBitSet = true;
             _expectedDataSize = 0;
         }
@@ -265,7 +265,7 @@ namespace Obtanix.CanOpen
 
         void IndicateFailure()
         {
-            _accummulatedData = null;
+            _accumulatedData = null;
             _status = Status.Failed;
             _finished(this, null);
         }

@@ -45,13 +45,13 @@ namespace Obtanix.CanOpen
 
         #region Constructors
 
-        public Session(uint remoteNodeId, ICanChannel channel, bool interfaceDescriptoinRequired,
+        public Session(uint remoteNodeId, ICanChannel channel, bool interfaceDescriptionRequired,
                        ISynchronizeInvoke synchronizingObject, TimeSpan timeout)
         {
             _remoteNodeId = remoteNodeId;
             Identifier = remoteNodeId.ToString();
             _channel = channel;
-            _interfaceDescriptoinRequired = interfaceDescriptoinRequired;
+            _interfaceDescriptionRequired = interfaceDescriptionRequired;
             _synchronizingObject = synchronizingObject;
             // _synchronizingObject must already be set here, because CreateTimer copies it into
             // the timer.
@@ -489,7 +489,7 @@ namespace Obtanix.CanOpen
 
         private void FinishSidSearch()
         {
-            if (!_interfaceDescriptoinRequired)
+            if (!_interfaceDescriptionRequired)
             {
                 // A NullSidDocument built from ApplicationId passes the setter's check and
                 // connects the session without a description.
@@ -604,7 +604,7 @@ namespace Obtanix.CanOpen
         private readonly ICanChannel _channel;
         private readonly uint _remoteNodeId;
         private readonly Timer _identityCheckTimer;
-        private readonly bool _interfaceDescriptoinRequired;
+        private readonly bool _interfaceDescriptionRequired;
         private ISidDocument _sidDocument;
         private uint? _vendorId;
         private uint? _serialNumber;

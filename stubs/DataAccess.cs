@@ -53,7 +53,7 @@ namespace Obtanix.DataAccess
     public interface ICanApplicationProtocolFactory : IDisposable
     {
         void BuildSessions(ICanChannel channel, IProtocolProperties protocolProperties,
-            bool interfaceDescriptoinRequired, Action<Exception> connectFailed, Action<ISession> sessionCreated,
+            bool interfaceDescriptionRequired, Action<Exception> connectFailed, Action<ISession> sessionCreated,
             ContainsSessionDelegate containsSession);
         void AbortBuildingSessions();
         IParameterBuilder ParameterBuilder { get; }
