@@ -132,7 +132,7 @@ namespace Obtanix.CanOpen
         {
             uint control = 0x20;
             // Rewinds the value so that a restart sends the data again from the beginning.
-            _value.Position = 0x00000000;
+            _value.Position = 0;
             if (_value.Length <= 4)
             {
                 control |= 0x2;
